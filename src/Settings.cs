@@ -91,7 +91,10 @@ public sealed class MarkupStyle
 {
     public bool Customize { get; set; } = false;
 
-    /// <summary>0=None,1=Bold,2=Underline,3=DotUnderline,4=Color,5=DoubleUnderline.</summary>
+    /// <summary>
+    /// Word's own values, passed to it unchanged: the colours are WdColorIndex (-1 by author), the
+    /// marks WdInsertedTextMark and WdDeletedTextMark.
+    /// </summary>
     public int InsertColor { get; set; } = 2;
     public int InsertMark { get; set; } = 4;
 

@@ -63,11 +63,11 @@ public partial class SettingsWindow : Window
     static readonly (string Label, int Value)[] InsertMarks =
     {
         ("Underline", 3), ("Double underline", 4), ("Bold", 1), ("Italic", 2),
-        ("Colour only", 0),
+        ("Colour only", 5),
     };
     static readonly (string Label, int Value)[] DeleteMarks =
     {
-        ("Strikethrough", 1), ("Double strikethrough", 9), ("Bold", 4),
+        ("Strikethrough", 1), ("Double strikethrough", 10), ("Bold", 5),
         ("Hidden", 0),
     };
     static readonly (string Label, int Value)[] ChangeBars =
