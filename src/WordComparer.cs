@@ -21,7 +21,7 @@ public static class WordComparer
     const int WdActiveEndPageNumber = 3, WdVerticalPositionRelativeToPage = 6;
     const int WdCollapseStart = 1;
     const int WdPrintView = 3, WdInLineRevisions = 1;
-    const int MsoTextEffect1 = 0, WdWrapBehind = 5, WdRelativeToMargin = 0;
+    const int MsoTextEffect1 = 0, MsoFalse = 0, WdWrapBehind = 5, WdRelativeToMargin = 0;
     const float WdShapeCenter = -999995f;
     const int WdUndefined = 9999999;
 
@@ -98,7 +98,7 @@ public static class WordComparer
             if (markup?.Customize == true) savedMarkup = ApplyMarkup(word, markup);
 
             progress?.Invoke("Listing the changes…");
-            var changes = Step("read the changes", () => ReadChanges(redline!));
+            List<ChangeItem> changes = Step("read the changes", () => ReadChanges(redline!));
 
             progress?.Invoke("Saving the redline…");
             Step("save the redline", () => redline!.SaveAs2(FileName: redlinePath, FileFormat: WdFormatDocumentDefault, AddToRecentFiles: false));
@@ -276,7 +276,7 @@ public static class WordComparer
             dynamic header = doc.Sections.Item(i).Headers.Item(WdHeaderFooterPrimary);
             // A header linked to the previous section's already carries that section's mark.
             if (i > 1 && (bool)header.LinkToPrevious) continue;
-            dynamic shape = header.Shapes.AddTextEffect(MsoTextEffect1, WatermarkText, "Calibri", 1, false, false, 0, 0);
+            dynamic shape = header.Shapes.AddTextEffect(MsoTextEffect1, WatermarkText, "Calibri", 1, MsoFalse, MsoFalse, 0, 0);
             shape.Name = $"EvaluationWaterMarkObject{i}";
             shape.TextEffect.NormalizedHeight = false;
             shape.Line.Visible = false;

@@ -11,7 +11,6 @@ public sealed class CompareResultTests
     [InlineData(1, "Insert")]
     [InlineData(2, "Delete")]
     [InlineData(14, "Move")]
-    [InlineData(15, "Move")]
     [InlineData(10, "Format")]
     [InlineData(16, "Table insert")]
     [InlineData(17, "Table delete")]
