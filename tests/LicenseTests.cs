@@ -10,12 +10,13 @@ namespace DOCXCompare.Tests;
 [Collection("Per-user files")]
 public sealed class LicenseTests
 {
+    private static readonly JsonSerializerOptions CamelCase = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
     private static readonly LicensePayload Payload = new("install-1", "Pro", DateTimeOffset.UtcNow.AddDays(30), DateTimeOffset.UtcNow, 7);
 
     /// <summary>A token in the licence format, signed with the test's own key.</summary>
     private static string Sign(ECDsa key, LicensePayload payload)
     {
-        var bytes = JsonSerializer.SerializeToUtf8Bytes(payload, new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase });
+        var bytes = JsonSerializer.SerializeToUtf8Bytes(payload, CamelCase);
         return Base64Url.EncodeToString(bytes) + "." + Base64Url.EncodeToString(key.SignData(bytes, HashAlgorithmName.SHA256));
     }
 
@@ -82,8 +83,7 @@ public sealed class LicenseTests
         using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var token = Sign(key, Payload);
         var signature = token[(token.IndexOf('.') + 1)..];
-        var altered = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(Payload with { Plan = "Enterprise" },
-            new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase })) + "." + signature;
+        var altered = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(Payload with { Plan = "Enterprise" }, CamelCase)) + "." + signature;
 
         Assert.Null(LicenseToken.Verify(altered, PublicKey(key)));
         Assert.Null(LicenseToken.Verify(token, PublicKey(other)));
