@@ -8,14 +8,13 @@ public static class InstallStore
 {
     public static InstallInfo GetOrCreate()
     {
-        try
-        {
-            if (File.Exists(AppPaths.InstallFile)
-                && JsonSerializer.Deserialize<InstallInfo>(File.ReadAllText(AppPaths.InstallFile)) is { } known
-                && !string.IsNullOrWhiteSpace(known.InstallId))
-                return known;
-        }
-        catch { /* unreadable: replaced by a new installation below */ }
+        // An existing record that cannot be read throws rather than being replaced, since a new
+        // record would start a new trial; LicenseStore then falls back to evaluation.
+        if (File.Exists(AppPaths.InstallFile))
+            return JsonSerializer.Deserialize<InstallInfo>(File.ReadAllText(AppPaths.InstallFile)) is { } known
+                && !string.IsNullOrWhiteSpace(known.InstallId)
+                ? known
+                : throw new InvalidDataException("The installation record cannot be read.");
 
         var created = new InstallInfo(Guid.NewGuid().ToString("N"), DateTime.UtcNow);
         // A failed write throws rather than handing out an id that the next call would not see

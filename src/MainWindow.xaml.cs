@@ -287,7 +287,11 @@ public partial class MainWindow : Window
         if (source is null) return;
         try
         {
-            var findings = DocxCleaner.Analyze(source);
+            // The full report: Clean also removes the comments and AI attribution it lists.
+            var report = DocxCleaner.Inspect(source);
+            var findings = report.Items.Select(i => i.AutomationName)
+                .Concat(report.AiSignatures.Select(s => "AI signature: " + s)).ToList();
+            if (report.CommentCount > 0) findings.Add($"{report.CommentCount} comment{(report.CommentCount == 1 ? "" : "s")}");
             if (findings.Count == 0)
             {
                 BrandedDialog.Show(this, $"{Path.GetFileName(source)} carries no metadata to remove.",

@@ -124,6 +124,8 @@ public static class PdfOcr
         if (!File.Exists(pdfPath)) throw new FileNotFoundException("PDF not found.", pdfPath);
 
         var tessDir = EnsureTessData();
+        // A bare file name has an empty directory, so it is resolved against the current one.
+        destPath = Path.GetFullPath(destPath);
         Directory.CreateDirectory(Path.GetDirectoryName(destPath) ?? Environment.CurrentDirectory);
 
         // The renderer takes a path without extension and adds .pdf itself, so the extension is
@@ -153,6 +155,8 @@ public static class PdfOcr
                     // Pix is loaded from encoded PNG bytes, so the bitmap goes through PNG
                     // encoding rather than raw pixels.
                     using var pix = Pix.LoadFromMemory(data.ToArray());
+                    // The PNG carries no resolution; the PDF page's size is the pixels at this dpi.
+                    pix.XRes = pix.YRes = dpi;
                     using var page = engine.Process(pix, $"page-{i + 1}");
                     // Pages are added in loop order inside the open document, so the output keeps
                     // the source page order.
@@ -369,10 +373,10 @@ public sealed class PdfPreview
         // 100 + 90 = 782, which is 90 points above the passage and never below b[1]. The viewer
         // and the page element are each polled up to 40 times at 75 ms, about 3 s. Markers are at
         // least 16 px tall, or 14 points times the scale when no height is given. A top of 0 or
-        // less only changes the page.
+        // less only changes the page. PDF.js draws a point as 96/72 CSS pixels at scale 1.
         var js = @"(function(p,top,h,gen){window.__stGen=gen;
 function ensureStyle(){if(document.getElementById('st-ptr-style'))return;var s=document.createElement('style');s.id='st-ptr-style';s.textContent='.st-edit-mark{pointer-events:none;animation:st-mark-in .2s ease-out;}.st-edit-ptr{position:absolute;width:6px;border-radius:3px;background:linear-gradient(180deg,#2A4D8F,#1C3A6D);box-shadow:0 1px 5px rgba(28,58,109,.4);z-index:5;}.st-edit-ptr.st-left{left:-3px;}.st-edit-ptr.st-right{right:-3px;}.st-edit-ptr::after{content:"""";position:absolute;top:50%;width:0;height:0;border-top:5px solid transparent;border-bottom:5px solid transparent;transform:translateY(-50%);}.st-edit-ptr.st-left::after{left:6px;border-left:6px solid #1C3A6D;}.st-edit-ptr.st-right::after{right:6px;border-right:6px solid #1C3A6D;}.st-edit-box{position:absolute;left:0;right:0;background:rgba(43,77,143,.16);border-radius:3px;z-index:4;}@keyframes st-mark-in{from{opacity:0;}to{opacity:1;}}';document.head.appendChild(s);}
-function place(){document.querySelectorAll('.st-edit-mark').forEach(function(e){e.remove();});if(!(top>0))return true;var a=window.PDFViewerApplication;var pd=document.querySelector('.page[data-page-number=""'+p+'""]');if(!pd)return false;var s=(a.pdfViewer&&a.pdfViewer.currentScale)||1;var y=top*s,hh=Math.max(16,(h>0?h:14)*s);var box=document.createElement('div');box.className='st-edit-mark st-edit-box';box.style.top=y+'px';box.style.height=hh+'px';pd.appendChild(box);['left','right'].forEach(function(side){var el=document.createElement('div');el.className='st-edit-mark st-edit-ptr st-'+side;el.style.top=y+'px';el.style.height=hh+'px';pd.appendChild(el);});return true;}
+function place(){document.querySelectorAll('.st-edit-mark').forEach(function(e){e.remove();});if(!(top>0))return true;var a=window.PDFViewerApplication;var pd=document.querySelector('.page[data-page-number=""'+p+'""]');if(!pd)return false;var s=((a.pdfViewer&&a.pdfViewer.currentScale)||1)*96/72;var y=top*s,hh=Math.max(16,(h>0?h:14)*s);var box=document.createElement('div');box.className='st-edit-mark st-edit-box';box.style.top=y+'px';box.style.height=hh+'px';pd.appendChild(box);['left','right'].forEach(function(side){var el=document.createElement('div');el.className='st-edit-mark st-edit-ptr st-'+side;el.style.top=y+'px';el.style.height=hh+'px';pd.appendChild(el);});return true;}
 var n=0;function go(){if(window.__stGen!==gen)return;var a=window.PDFViewerApplication;if(a&&a.pdfDocument&&a.pdfViewer){a.pdfDocument.getPage(p).then(function(pg){if(window.__stGen!==gen)return;if(top>0){var b=pg.view;var y=Math.max(b[1],b[3]-top)+90;a.pdfViewer.scrollPageIntoView({pageNumber:p,destArray:[null,{name:'XYZ'},null,y,null]});}else{a.page=p;}ensureStyle();var m=0;(function mk(){if(window.__stGen!==gen)return;if(place()===false&&m++<40)setTimeout(mk,75);})();}).catch(function(){a.page=p;});return;}if(n++<40)setTimeout(go,75);}go();})("
             + page.ToString(inv) + "," + top + "," + h + "," + gen.ToString(inv) + ");";
         // This method is async void, so an exception from the script call would otherwise escape

@@ -98,7 +98,7 @@ public partial class SettingsWindow : Window
         {
             box.Items.Add(new ComboBoxItem { Content = items[i].Label, Tag = items[i].Value });
             // pick starts at 0, so a stored value not in the table selects the first entry. For
-            // example, InsertMark 5 shows "Underline". If values repeated, the last match would
+            // example, InsertMark 6 shows "Underline". If values repeated, the last match would
             // win.
             if (items[i].Value == selected) pick = i;
         }

@@ -91,7 +91,7 @@ public static class WordComparer
             if (!licensed)
             {
                 progress?.Invoke("Adding the evaluation watermark…");
-                Step("add the evaluation watermark", () => AddWatermark(redline!));
+                Step("add the evaluation watermark", () => { AddWatermark(redline!); });
             }
 
             // Markup options are the user's own Word settings: changed for this export only.
@@ -101,14 +101,14 @@ public static class WordComparer
             List<ChangeItem> changes = Step("read the changes", () => ReadChanges(redline!));
 
             progress?.Invoke("Saving the redline…");
-            Step("save the redline", () => redline!.SaveAs2(FileName: redlinePath, FileFormat: WdFormatDocumentDefault, AddToRecentFiles: false));
+            Step("save the redline", () => { redline!.SaveAs2(FileName: redlinePath, FileFormat: WdFormatDocumentDefault, AddToRecentFiles: false); });
             progress?.Invoke("Exporting the PDF…");
-            Step("export the redline as PDF", () => redline!.ExportAsFixedFormat(
+            Step("export the redline as PDF", () => { redline!.ExportAsFixedFormat(
                 OutputFileName: pdfPath,
                 ExportFormat: WdExportFormatPdf,
                 OpenAfterExport: false,
                 OptimizeFor: WdExportOptimizeForPrint,
-                Item: WdExportDocumentWithMarkup));
+                Item: WdExportDocumentWithMarkup); });
 
             progress?.Invoke($"Done: {changes.Count} change(s).");
             return new CompareResult(changes, redlinePath, pdfPath);
@@ -265,8 +265,7 @@ public static class WordComparer
     }
 
     /// <summary>
-    /// A diagonal text shape in each section's own primary header. Its name holds "WaterMark", as
-    /// Word names its own, so DocxCleaner's scan recognises it.
+    /// A diagonal text shape in each section's own primary header.
     /// </summary>
     static void AddWatermark(dynamic doc)
     {
@@ -276,8 +275,8 @@ public static class WordComparer
             dynamic header = doc.Sections.Item(i).Headers.Item(WdHeaderFooterPrimary);
             // A header linked to the previous section's already carries that section's mark.
             if (i > 1 && (bool)header.LinkToPrevious) continue;
-            dynamic shape = header.Shapes.AddTextEffect(MsoTextEffect1, WatermarkText, "Calibri", 1, MsoFalse, MsoFalse, 0, 0);
-            shape.Name = $"EvaluationWaterMarkObject{i}";
+            dynamic shape = header.Shapes.AddTextEffect(MsoTextEffect1, WatermarkText, "Calibri", 1, MsoFalse, MsoFalse, 0, 0, header.Range);
+            shape.Name = $"EvaluationMarkObject{i}";
             shape.TextEffect.NormalizedHeight = false;
             shape.Line.Visible = false;
             shape.Fill.Visible = true;

@@ -91,6 +91,29 @@ public sealed class DocxCleanerTests
     }
 
     [Fact]
+    public void CommentsAndAiAttributionAreReportedAndCleaned()
+    {
+        var source = BuildDocx((doc, _) =>
+        {
+            doc.AddExtendedFilePropertiesPart().Properties = new Properties(new Application("ChatGPT export"));
+            doc.MainDocumentPart!.AddNewPart<WordprocessingCommentsPart>().Comments =
+                new Comments(new Comment(new Paragraph(new Run(new Text("Check this.")))) { Id = "1", Author = "Dan" });
+        });
+
+        var before = DocxCleaner.Inspect(source);
+        Assert.Empty(before.Items);
+        Assert.Equal(["Application: ChatGPT export"], before.AiSignatures);
+        Assert.Equal(1, before.CommentCount);
+
+        var dest = Path.Combine(Path.GetDirectoryName(source)!, "clean.docx");
+        DocxCleaner.Clean(source, dest);
+
+        var after = DocxCleaner.Inspect(dest);
+        Assert.Empty(after.AiSignatures);
+        Assert.Equal(0, after.CommentCount);
+    }
+
+    [Fact]
     public void OnePlainFindingIsMediumRisk()
     {
         var path = BuildDocx((doc, _) => doc.PackageProperties.Title = "Draft terms");

@@ -91,17 +91,19 @@ public sealed class LicenseTests
     }
 
     [Fact]
-    public void InstallationIsKeptAndAnUnreadableOneIsReplaced()
+    public void InstallationIsKeptAndAnUnreadableOneGivesEvaluation()
     {
         File.Delete(AppPaths.InstallFile);
+        File.Delete(AppPaths.LicenseFile);
         var first = InstallStore.GetOrCreate();
         Assert.Equal(first, InstallStore.GetOrCreate());
 
         File.WriteAllText(AppPaths.InstallFile, "{ not json");
-        var replaced = InstallStore.GetOrCreate();
+        var status = LicenseStore.GetStatus();
 
-        Assert.NotEqual(first.InstallId, replaced.InstallId);
-        Assert.Equal(replaced, InstallStore.GetOrCreate());
+        Assert.False(status.IsLicensed);
+        Assert.False(status.IsTrial);
+        Assert.Equal("{ not json", File.ReadAllText(AppPaths.InstallFile));
     }
 }
 

@@ -1,4 +1,5 @@
 using SkiaSharp;
+using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Writer;
@@ -39,11 +40,20 @@ public sealed class PdfTests
         var scan = BuildScannedPdf();
         Assert.True(PdfOcr.LooksScanned(scan));
 
+        // A bare output name, as `--ocr scan.pdf out.pdf` gives it, lands in the current folder.
+        var cwd = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = Path.GetDirectoryName(scan)!;
+        try { PdfOcr.OcrToSearchablePdf(scan, "searchable.pdf"); }
+        finally { Environment.CurrentDirectory = cwd; }
         var searchable = Path.Combine(Path.GetDirectoryName(scan)!, "searchable.pdf");
-        PdfOcr.OcrToSearchablePdf(scan, searchable);
 
         Assert.Contains("GARDEN SUPPLIES", PdfOcr.ExtractText(searchable));
         Assert.False(PdfOcr.LooksScanned(searchable));
+        // The copy keeps the scan's page size (A4 here), to within a pixel at 300 dpi.
+        using var before = PdfDocument.Open(scan);
+        using var after = PdfDocument.Open(searchable);
+        Assert.Equal(before.GetPage(1).Width, after.GetPage(1).Width, 1.0);
+        Assert.Equal(before.GetPage(1).Height, after.GetPage(1).Height, 1.0);
     }
 
     [Fact]

@@ -8,6 +8,7 @@ var app = WebApplication.CreateBuilder(args).Build();
 
 // No checkout can be started, so the app falls back to LicensingConfig.SubscribeUrl.
 app.MapPost("/checkout/start", () => Results.Problem("Checkout is not available from this stand-in.", statusCode: 503));
+app.MapGet("/checkout", (string? installId) => Results.Problem("Checkout is not available from this stand-in.", statusCode: 503));
 
 app.MapGet("/license", (string? installId) => Results.Json(new { licensed = false }));
 app.MapPost("/redeem", () => Results.Json(new { licensed = false }));
