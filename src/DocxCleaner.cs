@@ -146,7 +146,8 @@ public static class DocxCleaner
             var referenced = ReferencedRelationshipIds(main);
 
             foreach (var cx in main.CustomXmlParts)
-                if (!referenced.Contains(main.GetIdOfPart(cx)))             // unreferenced data part — safe to remove
+                if (!referenced.Contains(main.GetIdOfPart(cx))             // unreferenced data part — safe to remove
+                    && !referenced.Contains(cx.CustomXmlPropertiesPart?.DataStoreItem?.ItemId?.Value ?? ""))
                 {
                     r.CustomXml = true;
                     var info = ParseCustomXml(cx);
@@ -328,7 +329,8 @@ public static class DocxCleaner
             referenced = ReferencedRelationshipIds(main);
 
             // Custom XML data parts the document actually uses (binding mappings/bookmarks) are left alone.
-            removable = main.CustomXmlParts.Where(p => !referenced.Contains(main.GetIdOfPart(p))).ToList();
+            removable = main.CustomXmlParts.Where(p => !referenced.Contains(main.GetIdOfPart(p))
+                && !referenced.Contains(p.CustomXmlPropertiesPart?.DataStoreItem?.ItemId?.Value ?? "")).ToList();
             if (removable.Count > 0) main.DeleteParts(removable);
             foreach (var people in main.GetPartsOfType<WordprocessingPeoplePart>().ToList()) main.DeletePart(people);
 
@@ -377,7 +379,8 @@ public static class DocxCleaner
 
     }
 
-    /// Relationship ids referenced from the main part, its headers, footers, footnotes and endnotes.
+    /// Relationship ids, and the store item ids that data bindings name, referenced from the main
+    /// part, its headers, footers, footnotes and endnotes.
     private static HashSet<string> ReferencedRelationshipIds(MainDocumentPart main)
     {
         var ids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -403,8 +406,9 @@ public static class DocxCleaner
                     {
                         r.MoveToAttribute(i);
                         // Any attribute in the relationships namespace counts, on any element,
-                        // whatever its local name. A part that fails to read adds no ids.
-                        if (r.NamespaceURI == RelationshipsNs && !string.IsNullOrEmpty(r.Value)) into.Add(r.Value);
+                        // whatever its local name, and so does a binding's storeItemID (w: or w15:).
+                        // A part that fails to read adds no ids.
+                        if ((r.NamespaceURI == RelationshipsNs || r.LocalName == "storeItemID") && !string.IsNullOrEmpty(r.Value)) into.Add(r.Value);
                     }
                     // Returns the reader to the element so the next Read moves on past it rather
                     // than from an attribute.
@@ -530,7 +534,8 @@ public static class DocxCleaner
     {
         try
         {
-            return System.Xml.Linq.XDocument.Load(people.GetStream()).Descendants(System.Xml.Linq.XName.Get("person", "http://schemas.microsoft.com/office/word/2012/wordml"))
+            using var stream = people.GetStream();
+            return System.Xml.Linq.XDocument.Load(stream).Descendants(System.Xml.Linq.XName.Get("person", "http://schemas.microsoft.com/office/word/2012/wordml"))
                 .Select(p => p.Attribute(System.Xml.Linq.XName.Get("author", "http://schemas.microsoft.com/office/word/2012/wordml"))?.Value)
                 .Where(n => !string.IsNullOrWhiteSpace(n))!.Distinct().ToList();
         }

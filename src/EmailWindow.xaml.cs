@@ -89,7 +89,12 @@ public partial class EmailWindow : Window
         }
 
         // Couldn't drive Outlook — fall back to a clipboard the user can paste into anything.
-        CopyToClipboard(staged);
+        if (!CopyToClipboard(staged))
+        {
+            BrandedDialog.Show(this, "Couldn't open Outlook, and the clipboard is in use by another program. Try again.",
+                "Email", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
         BrandedDialog.Show(this,
             "Couldn't open Outlook. The files were copied to the clipboard — paste them into your email.",
             "Email", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -101,18 +106,24 @@ public partial class EmailWindow : Window
     {
         if (!Validate(out var staged)) return;
 
-        CopyToClipboard(staged);
+        if (!CopyToClipboard(staged))
+        {
+            BrandedDialog.Show(this, "Couldn't copy the files: the clipboard is in use by another program. Try again.",
+                "Email", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
         BrandedDialog.Show(this, "Files copied to the clipboard. Paste them into an email or folder.",
             "Email", MessageBoxButton.OK, MessageBoxImage.Information);
         DialogResult = true;
     }
 
-    private static void CopyToClipboard(IEnumerable<string> paths)
+    /// <summary>False when the clipboard could not be set, so the caller keeps the window open.</summary>
+    private static bool CopyToClipboard(IEnumerable<string> paths)
     {
         var files = new StringCollection();
         files.AddRange(paths.ToArray());
         // A clipboard failure is caught here rather than raised to the click handler.
-        try { WpfClip.SetFileDropList(files); } catch { /* clipboard busy — non-fatal */ }
+        try { WpfClip.SetFileDropList(files); return true; } catch { return false; /* clipboard busy */ }
     }
 
     // ---- email body -------------------------------------------------------

@@ -343,12 +343,16 @@ public sealed class PdfPreview
         // navigation cannot leave the caller waiting forever.
         var navTcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         _navTcs = navTcs;
+        // A file that did not come up gives its path back, as a failed copy does, so asking for it
+        // again reloads it instead of only scrolling a viewer that shows something else.
         try { _wv.CoreWebView2.Navigate(url); }
-        catch { return false; }
+        catch { if (gen == _loadGen) _currentPath = ""; return false; }
 
         // Returns false on an 8-second timeout or a failed navigation. Result is read only once
         // the task is known to be complete.
-        return await Task.WhenAny(navTcs.Task, Task.Delay(8000)) == navTcs.Task && navTcs.Task.Result;
+        var shown = await Task.WhenAny(navTcs.Task, Task.Delay(8000)) == navTcs.Task && navTcs.Task.Result;
+        if (!shown && gen == _loadGen) _currentPath = "";
+        return shown;
     }
 
     /// <summary>

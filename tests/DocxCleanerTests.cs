@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.CustomXmlDataProperties;
 using DocumentFormat.OpenXml.ExtendedProperties;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
@@ -124,13 +125,25 @@ public sealed class DocxCleanerTests
         Assert.Equal(["Title: Draft terms"], status.Metadata.Findings);
     }
 
-    [Fact]
-    public void CustomXmlTheDocumentReferencesIsKeptAndNotReported()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void CustomXmlTheDocumentReferencesIsKeptAndNotReported(bool byDataBinding)
     {
         var path = BuildDocx((doc, body) =>
         {
-            var id = doc.MainDocumentPart!.GetIdOfPart(AddCustomXml(doc.MainDocumentPart));
-            body.GetFirstChild<Paragraph>()!.SetAttribute(new OpenXmlAttribute("r", "id", RelationshipsNs, id));
+            var part = AddCustomXml(doc.MainDocumentPart!);
+            if (!byDataBinding)
+            {
+                body.GetFirstChild<Paragraph>()!.SetAttribute(new OpenXmlAttribute("r", "id", RelationshipsNs, doc.MainDocumentPart!.GetIdOfPart(part)));
+                return;
+            }
+            // A content control bound to the part names its store item id, not a relationship.
+            part.AddNewPart<CustomXmlPropertiesPart>().DataStoreItem =
+                new DataStoreItem { ItemId = "{6C3C8BC8-F283-45AE-878A-BAB7291924A1}" };
+            body.Append(new SdtBlock(
+                new SdtProperties(new DataBinding { XPath = "/client/name", StoreItemId = "{6c3c8bc8-f283-45ae-878a-bab7291924a1}" }),
+                new SdtContentBlock(new Paragraph(new Run(new Text("Acme"))))));
         });
 
         Assert.Equal(MetadataRisk.Low, DocxCleaner.ScanStatus(path).Metadata.Risk);
