@@ -146,8 +146,7 @@ public static class DocxCleaner
             var referenced = ReferencedRelationshipIds(main);
 
             foreach (var cx in main.CustomXmlParts)
-                if (!referenced.Contains(main.GetIdOfPart(cx))             // unreferenced data part — safe to remove
-                    && !referenced.Contains(cx.CustomXmlPropertiesPart?.DataStoreItem?.ItemId?.Value ?? ""))
+                if (!IsReferenced(main, cx, referenced))             // unreferenced data part — safe to remove
                 {
                     r.CustomXml = true;
                     var info = ParseCustomXml(cx);
@@ -329,8 +328,7 @@ public static class DocxCleaner
             referenced = ReferencedRelationshipIds(main);
 
             // Custom XML data parts the document actually uses (binding mappings/bookmarks) are left alone.
-            removable = main.CustomXmlParts.Where(p => !referenced.Contains(main.GetIdOfPart(p))
-                && !referenced.Contains(p.CustomXmlPropertiesPart?.DataStoreItem?.ItemId?.Value ?? "")).ToList();
+            removable = main.CustomXmlParts.Where(p => !IsReferenced(main, p, referenced)).ToList();
             if (removable.Count > 0) main.DeleteParts(removable);
             foreach (var people in main.GetPartsOfType<WordprocessingPeoplePart>().ToList()) main.DeletePart(people);
 
@@ -391,6 +389,12 @@ public static class DocxCleaner
         CollectRefs(main.EndnotesPart, ids);
         return ids;
     }
+
+    /// A custom XML part is used when a relationship names it or a data binding names its store item id.
+    /// The scan and the clean both ask this, so they agree on what is kept.
+    private static bool IsReferenced(MainDocumentPart main, CustomXmlPart part, HashSet<string> referenced) =>
+        referenced.Contains(main.GetIdOfPart(part))
+        || referenced.Contains(part.CustomXmlPropertiesPart?.DataStoreItem?.ItemId?.Value ?? "");
 
     private static void CollectRefs(OpenXmlPart? part, HashSet<string> into)
     {
