@@ -202,8 +202,8 @@ public static class WarmWordEngine
         {
             // Identification may have thrown inside the try; trying again gives the spawned
             // process a chance to be stopped.
-            identity ??= WarmWordEngine.TryIdentify(word, preexisting);
-            try { word.Quit(0); } catch { }
+            identity ??= TryIdentify(word, preexisting);
+            try { word.Quit(WordComparer.WdDoNotSaveChanges); } catch { }
             WordComparer.ReleaseQuietly(word);
             WordComparer.StopOwnedWordProcess(identity);
             throw;
@@ -256,7 +256,7 @@ public static class WarmWordEngine
         _process = null;
         _comparesOnInstance = 0;
         if (word == null) return;
-        try { word.Quit(0); } catch { }
+        try { word.Quit(WordComparer.WdDoNotSaveChanges); } catch { }
         WordComparer.ReleaseQuietly(word);
         word = null;
         // The two collect-and-finalize passes let COM wrappers release their references before the
@@ -316,7 +316,7 @@ public static class WarmWordEngine
             if (_thread == null || !_thread.IsAlive)
             {
                 _queue = new BlockingCollection<Action>();
-                _thread = new Thread(WorkerLoop!) { IsBackground = true, Name = "SidetrackWarmWordSTA" };
+                _thread = new Thread(WorkerLoop) { IsBackground = true, Name = "SidetrackWarmWordSTA" };
                 _thread.SetApartmentState(ApartmentState.STA);
                 _thread.Start(_queue);
 

@@ -14,7 +14,7 @@ public static class WordComparer
     // Word's own constants, by value, since no Office assembly is referenced.
     const int WdCompareDestinationNew = 2;
     const int WdGranularityCharLevel = 0, WdGranularityWordLevel = 1;
-    const int WdDoNotSaveChanges = 0;
+    internal const int WdDoNotSaveChanges = 0;
     const int WdFormatDocumentDefault = 16;
     const int WdExportFormatPdf = 17, WdExportOptimizeForPrint = 0, WdExportDocumentWithMarkup = 7;
     const int WdHeaderFooterPrimary = 1;
