@@ -1,9 +1,6 @@
 using System.IO;
 using System.IO.Compression;
 
-using WpfApp     = System.Windows.Application;
-using WpfClip    = System.Windows.Clipboard;
-
 namespace DOCXCompare;
 
 /// <summary>
@@ -44,7 +41,7 @@ public static class Emailer
         var zipPath = Path.Combine(dir, zipName.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)
             ? zipName : zipName + ".zip");
 
-        using (var zip2 = ZipFile.Open(zipPath, ZipArchiveMode.Create))
+        using (var archive = ZipFile.Open(zipPath, ZipArchiveMode.Create))
         {
             var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var f in existing)
@@ -56,7 +53,7 @@ public static class Emailer
                 // "a.docx" and "a (2).docx", and a third becomes "a (3).docx".
                 for (int n = 2; !used.Add(entry); n++)
                     entry = $"{Path.GetFileNameWithoutExtension(f)} ({n}){Path.GetExtension(f)}";
-                zip2.CreateEntryFromFile(f, entry);
+                archive.CreateEntryFromFile(f, entry);
             }
         }
 

@@ -92,7 +92,7 @@ public static class PdfOcr
     {
         try
         {
-            using var doc = UglyToad.PdfPig.PdfDocument.Open(pdfPath);
+            using var doc = PdfDocument.Open(pdfPath);
             int pages = 0, glyphs = 0, letters = 0;
             foreach (var page in doc.GetPages())
             {
@@ -449,7 +449,7 @@ internal static class PdfViewerAssets
                 }
                 catch { /* a locked leftover is overwritten below instead */ }
             }
-            using var zip = new System.IO.Compression.ZipArchive(resource, System.IO.Compression.ZipArchiveMode.Read);
+            using var zip = new ZipArchive(resource, ZipArchiveMode.Read);
             zip.ExtractToDirectory(dir, overwriteFiles: true);
             // The stamp is written last, so an extraction cut short leaves no matching stamp and
             // is repeated on the next start.
